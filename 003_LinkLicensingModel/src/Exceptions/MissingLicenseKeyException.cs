@@ -1,0 +1,9 @@
+namespace Link.Licensing.Model.Exceptions
+{
+    public sealed class MissingLicenseKeyException : ValidationException
+    {
+        public MissingLicenseKeyException() : base("Missing key file.")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Link.Licensing.Model.Exceptions
+{
+    public class ValidationException : Exception
+    {
+        public ValidationException(string message) : base(message)
+        { }
+    }
+}

@@ -1,0 +1,26 @@
+using DeviceId;
+
+namespace Link.Licensing.Model.Models
+{
+    public static class HardwareId
+    {
+        public static string Generate()
+        {
+            var deviceId = new DeviceIdBuilder()
+            .OnWindows(windowsBuilder =>
+            {
+                windowsBuilder.AddWindowsDeviceId().AddMachineGuid();
+            })
+            .OnLinux(linuxBuilder =>
+            {
+                linuxBuilder.AddCpuInfo().AddMotherboardSerialNumber().AddMachineId();
+            })
+            .OnMac(macBuilder =>
+            {
+                macBuilder.AddPlatformSerialNumber().AddSystemDriveSerialNumber();
+            });
+
+            return deviceId.ToString() ?? "";
+        }
+    }
+}

@@ -1,0 +1,16 @@
+/*
+ * Holds the viewer version as a compile-time constant, so referencing assemblies embed its value
+ * when compiled.
+ */
+using System.Windows.Forms;
+
+namespace ValvoTix
+{
+    /// <summary>
+    /// The Fendator Viewer version.
+    /// </summary>
+    internal static class PlayerVersion
+    {
+        internal const string Value = "5.0.0";
+    }
+}

@@ -1,0 +1,18 @@
+/*
+ * Declares the kinds an account request failure is sorted into; NoCredentials, being first and
+ * zero, is the default value.
+ */
+using System.Windows.Forms;
+using System.Web.Script.Serialization;
+
+namespace ValvoTix
+{
+    /// <summary>How an account-level request failed.</summary>
+    internal enum EzCloudErrorKind
+    {
+        NoCredentials,
+        BadCredentials,
+        Network,
+        InvalidResponse,
+    }
+}

@@ -21,35 +21,35 @@ public class PlatformInfo
         {
             case Architecture.X86:
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                    return OsPlatform.WindowsX86;
+                    return OsPlatform.Windows_x32;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-                    return OsPlatform.LinuxX86;
+                    return OsPlatform.Linux_x32;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                    return OsPlatform.MacOsX86;
+                    return OsPlatform.macOS_x32;
                 break;
             case Architecture.X64:
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                    return OsPlatform.WindowsX64;
+                    return OsPlatform.Windows_x64;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-                    return OsPlatform.LinuxX64;
+                    return OsPlatform.Linux_x64;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                    return OsPlatform.MacOsX64;
+                    return OsPlatform.macOS_x64;
                 break;
             case Architecture.Arm:
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                    return OsPlatform.WindowsArm;
+                    return OsPlatform.Windows_ARM32;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-                    return OsPlatform.LinuxArm;
+                    return OsPlatform.Linux_ARM32;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                    return OsPlatform.MacOsArm;
+                    return OsPlatform.macOS_ARM32;
                 break;
             case Architecture.Arm64:
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                    return OsPlatform.WindowsArm64;
+                    return OsPlatform.Windows_ARM64;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
-                    return OsPlatform.LinuxArm64;
+                    return OsPlatform.Linux_ARM64;
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-                    return OsPlatform.MacOsArm64;
+                    return OsPlatform.macOS_ARM64;
                 break;
         }
 

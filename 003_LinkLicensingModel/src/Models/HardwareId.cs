@@ -4,7 +4,7 @@ namespace Link.Licensing.Model.Models
 {
     public static class HardwareId
     {
-        public static string Generate()
+        public static string GenerateHardwareId()
         {
             var deviceId = new DeviceIdBuilder()
             .OnWindows(windowsBuilder =>

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using Link.Licensing.Model.Interfaces;
-using Link.Licensing.Model.Models.Events;
+using static Link.Licensing.Model.Models.Events;
 
 namespace Link.Licensing.Providers
 {

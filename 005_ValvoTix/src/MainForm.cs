@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace ValvoTix
 {
-    internal sealed class MainForm : Form
+    internal sealed partial class MainForm : Form
     {
         private const int AutoOpenFirstCheckMs = 800;
         private const int AutoOpenPollMs = 250;
@@ -596,7 +596,7 @@ namespace ValvoTix
 
         private void DispatchNavigate(string url)
         {
-            if (string.IsNullOrEmpty(url) || IsDisposed)
+            if (string.IsNullOrEmpty(url) || IsDisposed || !IsLocalPlayerUrl(url))
             {
                 return;
             }

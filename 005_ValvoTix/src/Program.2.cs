@@ -500,7 +500,7 @@ namespace ValvoTix
         }
     }
 
-    internal sealed class MainForm : Form
+    internal sealed partial class MainForm : Form
     {
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int pvAttribute, int cbAttribute);
@@ -509,96 +509,6 @@ namespace ValvoTix
         private const int DWMWA_USE_IMMERSIVE_DARK_MODE_PRE_20H1 = 19;
         private const int DWMWA_CAPTION_COLOR = 35;
         private const int DWMWA_TEXT_COLOR = 36;
-
-        private readonly WebBrowser _browser;
-        private readonly NotifyIcon _trayIcon;
-        private readonly string _initialUrl;
-        private Thread _pipeThread;
-        private volatile bool _pipeRunning = true;
-        private bool _allowExit;
-        // Set when the form first loads. The next time the browser control returns a
-        // "Complete" document, we fire one hard refresh. The flag is cleared after a single use.
-        private bool _startupRefreshPending;
-
-        internal MainForm(string url)
-        {
-            _initialUrl = url;
-            Text = "Fendator Viewer";
-            StartPosition = FormStartPosition.CenterScreen;
-            WindowState = FormWindowState.Maximized;
-            MinimumSize = new System.Drawing.Size(640, 480);
-
-            System.Drawing.Icon appIcon = LoadAppIcon();
-            if (appIcon != null) Icon = appIcon;
-
-            _browser = new WebBrowser();
-            _browser.Dock = DockStyle.Fill;
-            _browser.ScriptErrorsSuppressed = true;
-            _browser.IsWebBrowserContextMenuEnabled = false;
-            _browser.AllowWebBrowserDrop = false;
-            _browser.WebBrowserShortcutsEnabled = true;   // F5 refresca la página
-            Controls.Add(_browser);
-            _trayIcon = new NotifyIcon();
-            _trayIcon.Icon = Icon ?? System.Drawing.SystemIcons.Application;
-            _trayIcon.Text = "Fendator Viewer";
-            _trayIcon.Visible = true;
-            ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Items.Add("Mostrar", null, OnTrayShow);
-            menu.Items.Add("Salir", null, OnTrayExit);
-            _trayIcon.ContextMenuStrip = menu;
-            _trayIcon.DoubleClick += OnTrayShow;
-
-            Load += OnFormLoad;
-            StartPipeServer();
-        }
-
-        private static System.Drawing.Icon LoadAppIcon()
-        {
-            try
-            {
-                return System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
-            }
-            catch { }
-            return null;
-        }
-
-        private void OnFormLoad(object sender, EventArgs e)
-        {
-            if (string.IsNullOrEmpty(_initialUrl)) return;
-
-            // Two-step startup navigation: after the initial navigate returns "Complete",
-            // we fire one WebBrowserRefreshOption.Completely so the page is reloaded
-            // without using cached content.
-            _startupRefreshPending = true;
-            _browser.DocumentCompleted += OnStartupDocumentCompleted;
-            _browser.Navigate(_initialUrl);
-        }
-
-        private void OnStartupDocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
-        {
-            // DocumentCompleted also fires for frames. Waiting until the control reports Complete
-            // makes the single refresh happen only after the whole page has loaded.
-            if (_browser.ReadyState != WebBrowserReadyState.Complete) return;
-            if (!_startupRefreshPending) return;
-
-            _startupRefreshPending = false;
-            // The handler removes itself, so the refresh's own completion does not cause another
-            // reload.
-            _browser.DocumentCompleted -= OnStartupDocumentCompleted;
-            BrowserNavigation.HardRefreshCompletely(_browser);
-        }
-
-        protected override void OnShown(EventArgs e)
-        {
-            base.OnShown(e);
-            ForceToForeground();
-        }
-
-        protected override void OnHandleCreated(EventArgs e)
-        {
-            base.OnHandleCreated(e);
-            ApplyDarkTitleBar();
-        }
 
         private void ApplyDarkTitleBar()
         {
@@ -633,146 +543,6 @@ namespace ValvoTix
             return ((r & 0xFF)) | ((g & 0xFF) << 8) | ((b & 0xFF) << 16);
         }
 
-        internal void NavigateTo(string url)
-        {
-            if (!string.IsNullOrEmpty(url))
-            {
-                _browser.Navigate(url);
-            }
-            RestoreWindow();
-        }
-
-        private void RestoreWindow()
-        {
-            ForceToForeground();
-        }
-
-        private void ForceToForeground()
-        {
-            Show();
-            if (WindowState == FormWindowState.Minimized)
-                WindowState = FormWindowState.Maximized;
-            // Switching TopMost on and then off lifts the window above others in the z-order
-            // without leaving it pinned on top.
-            TopMost = true;
-            TopMost = false;
-            Activate();
-            BringToFront();
-            try
-            {
-                IntPtr hwnd = Handle;
-                IntPtr fg = GetForegroundWindow();
-                uint fgThread = GetWindowThreadProcessId(fg, IntPtr.Zero);
-                uint curThread = GetCurrentThreadId();
-                // Windows only lets the foreground thread change focus. Briefly sharing input
-                // state with that thread lets SetForegroundWindow succeed, and the link is always
-                // removed right after.
-                if (fgThread != curThread)
-                {
-                    AttachThreadInput(curThread, fgThread, true);
-                    SetForegroundWindow(hwnd);
-                    AttachThreadInput(curThread, fgThread, false);
-                }
-                else
-                {
-                    SetForegroundWindow(hwnd);
-                }
-            }
-            catch { }
-        }
-
-        [DllImport("user32.dll")]
-        private static extern bool SetForegroundWindow(IntPtr hWnd);
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetForegroundWindow();
-        [DllImport("user32.dll")]
-        private static extern uint GetWindowThreadProcessId(IntPtr hWnd, IntPtr processId);
-        [DllImport("user32.dll")]
-        private static extern bool AttachThreadInput(uint idAttach, uint idAttachTo, bool fAttach);
-        [DllImport("kernel32.dll")]
-        private static extern uint GetCurrentThreadId();
-
-        private void OnTrayShow(object sender, EventArgs e)
-        {
-            RestoreWindow();
-        }
-
-        private void OnTrayExit(object sender, EventArgs e)
-        {
-            _allowExit = true;
-            Close();
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            // Closing the window by the user only hides it to the tray. Only the tray "Salir" item
-            // or a system-initiated close actually ends the app.
-            if (!_allowExit && e.CloseReason == CloseReason.UserClosing)
-            {
-                e.Cancel = true;
-                Hide();
-                return;
-            }
-            _pipeRunning = false;
-            _trayIcon.Visible = false;
-            base.OnFormClosing(e);
-        }
-
-        private void StartPipeServer()
-        {
-            _pipeThread = new Thread(PipeServerLoop);
-            _pipeThread.IsBackground = true;
-            _pipeThread.Start();
-        }
-
-        /// <summary>
-        /// This creates one pipe instance per client, reads a whole message and then creates a
-        /// fresh instance. An error is followed by a 200 ms pause before retrying.
-        /// </summary>
-        private void PipeServerLoop()
-        {
-            while (_pipeRunning)
-            {
-                try
-                {
-                    using (NamedPipeServerStream server = new NamedPipeServerStream(
-                        Program.PipeName, PipeDirection.In, 1,
-                        PipeTransmissionMode.Byte, PipeOptions.None))
-                    {
-                        // WaitForConnection blocks with no timeout. Clearing _pipeRunning does not
-                        // wake it, and because the thread is a background thread it does not keep
-                        // the process alive.
-                        server.WaitForConnection();
-                        string url;
-                        using (StreamReader sr = new StreamReader(server, Encoding.UTF8))
-                        {
-                            url = sr.ReadToEnd();
-                        }
-                        DispatchNavigate(url);
-                    }
-                }
-                catch
-                {
-                    if (!_pipeRunning) break;
-                    Thread.Sleep(200);
-                }
-            }
-        }
-
-        private void DispatchNavigate(string url)
-        {
-            if (string.IsNullOrEmpty(url) || IsDisposed) return;
-            if (!IsLocalPlayerUrl(url)) return;
-            try
-            {
-                MethodInvoker invoker = () => NavigateTo(url);
-                // The pipe thread must not touch the control, so BeginInvoke marshals navigation
-                // onto the UI thread. It throws if the handle is gone, and that case is ignored.
-                BeginInvoke(invoker);
-            }
-            catch { }
-        }
-
         private static bool IsLocalPlayerUrl(string url)
         {
             Uri uri;
@@ -782,20 +552,5 @@ namespace ValvoTix
                 && string.Equals(uri.AbsolutePath, "/player.html", StringComparison.Ordinal)
                 && string.IsNullOrEmpty(uri.UserInfo);
         }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing)
-            {
-                _pipeRunning = false;
-                if (_trayIcon != null) _trayIcon.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-    }
-
-    internal static class PlayerVersion
-    {
-        internal const string Value = "4.8.2";
     }
 }

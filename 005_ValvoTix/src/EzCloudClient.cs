@@ -26,8 +26,9 @@ namespace ValvoTix
     /// </summary>
     internal sealed class EzCloudClient
     {
-        // Dirección fija del servicio regional; no depende del usuario.
-        private const string LoginUrl = "https://global.ezcloud.uniview.com/v2/s";
+        // Dirección del servicio regional, del ajuste EzCloudLoginUrl; no depende del usuario.
+        private static readonly string LoginUrl = System.Configuration.ConfigurationManager.AppSettings["EzCloudLoginUrl"]
+            ?? "https://global.ezcloud.uniview.com/v2/s";
         /// <summary>
         /// Used for both the overall request timeout and each stream read or write, so one slow
         /// step waits at most 15 seconds.

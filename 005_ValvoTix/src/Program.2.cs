@@ -235,7 +235,12 @@ namespace ValvoTix
             sb.Append('=');
             // Only values are escaped. Keys come from the fixed canonical names, which need no
             // escaping.
-            sb.Append(Uri.EscapeDataString(value == null ? "" : value));
+            sb.Append(EscapeValue(value));
+        }
+
+        internal static string EscapeValue(string value)
+        {
+            return Uri.EscapeDataString(value == null ? "" : value);
         }
 
         private static readonly DateTime EpochUtc = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

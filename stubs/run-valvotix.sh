@@ -6,7 +6,7 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build 005_ValvoTix -v q -nologo
 bash stubs/start.sh
-trap 'bash stubs/stop.sh' EXIT
+trap "bash $PWD/stubs/stop.sh" EXIT
 cd 005_ValvoTix/bin/Debug/net48
 sed -i 's#key="EzCloudLoginUrl" value="[^"]*"#key="EzCloudLoginUrl" value="https://127.0.0.1/v2/s"#' ValvoTix.exe.config
 export MONO_IOMAP=all

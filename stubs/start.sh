@@ -10,7 +10,10 @@ if [ ! -f $CERT/cert.pem ]; then
   mkdir -p $CERT
   openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=127.0.0.1" \
     -addext "subjectAltName=IP:127.0.0.1" -keyout $CERT/key.pem -out $CERT/cert.pem 2>/dev/null
-  $SUDO cp $CERT/cert.pem /usr/local/share/ca-certificates/valvotix-stand-in.crt
+fi
+TRUSTED=/usr/local/share/ca-certificates/valvotix-stand-in.crt
+if ! cmp -s $CERT/cert.pem $TRUSTED; then
+  $SUDO cp $CERT/cert.pem $TRUSTED
   $SUDO update-ca-certificates >/dev/null 2>&1
   $SUDO cert-sync /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1
 fi

@@ -1,4 +1,6 @@
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -7,8 +9,24 @@ namespace ValvoTix.Tests
     public class CliTests
     {
         [Fact]
-        public void HelpOptionAsksForTheHelpText()
+        public void HelpOptionShowsTheHelpAndOpensNoWindow()
         {
+            Form shown = null;
+            Timer timer = new Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible);
+                if (shown != null)
+                {
+                    timer.Dispose();
+                    shown.Close();
+                }
+            };
+            timer.Start();
+            MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Equal(0, main.Invoke(null, new object[] { new[] { "-a", "1.2.3.4", "--help" } }));
+            Assert.Equal("ValvoTix", shown.Text);
+            Assert.Empty(Application.OpenForms);
             Assert.True(CliArgs.Parse(new[] { "/h" }).ShowHelp);
             Assert.Contains("-a, --address", CliArgs.HelpText());
             Assert.False(CliArgs.Parse(new[] { "--address", "x" }).ShowHelp);

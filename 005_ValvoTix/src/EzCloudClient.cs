@@ -1,7 +1,7 @@
 /*
  * Signs in to the cloud service with the account name and a lowercase hex MD5 of the password,
  * then lists the recorders registered to the account. ListDevices drives the flow: Login posts to
- * the fixed regional address and gets back an internal user and an assigned server host, and these
+ * the regional address of the EzCloudLoginUrl setting and gets back an internal user and an assigned server host, and these
  * two build a Basic Authorization header for a GET to that server. Each reply goes through Send,
  * which turns network failures and unparseable bodies into EzCloudException, and then EnsureOk,
  * which maps the result code. Device entries are read field by field with lenient readers that
@@ -94,7 +94,7 @@ namespace ValvoTix
         }
 
         /// <summary>
-        /// Envía una petición POST con JSON a la URL regional fija y, si el resultado es 0,
+        /// Envía una petición POST con JSON a la URL regional del ajuste EzCloudLoginUrl y, si el resultado es 0,
         /// lee `u` (usuario interno) y `sa` (servidor asignado).
         /// </summary>
         private void Login(string md5, out string internalUser, out string server)

@@ -35,9 +35,20 @@ namespace ValvoTix
             string url = BuildUrl(port, query);
 
             bool createdNew;
+            Mutex mutex;
             // The mutex is requested already owned. createdNew is false when another process holds
-            // the name, and then this launch only forwards its URL and exits.
-            using (Mutex mutex = new Mutex(true, MutexName, out createdNew))
+            // the name, or when another user's instance holds it and opening it is denied, and then
+            // this launch only forwards its URL and exits.
+            try
+            {
+                mutex = new Mutex(true, MutexName, out createdNew);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                mutex = null;
+                createdNew = false;
+            }
+            using (mutex)
             {
                 if (!createdNew)
                 {

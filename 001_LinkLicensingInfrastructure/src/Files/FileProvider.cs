@@ -53,7 +53,7 @@ public sealed class FileProvider : IFileProvider
         {
             // StreamReader detects a byte order mark and otherwise assumes UTF-8.
             using var file = new StreamReader(path);
-            return Result.Ok(await file.ReadToEndAsync());
+            return Result.Ok(await file.ReadToEndAsync(cancellationToken));
         }
         catch (Exception exception)
         {
@@ -69,7 +69,7 @@ public sealed class FileProvider : IFileProvider
             // Overwrites any existing file; disposal at scope end flushes the text, and an error
             // raised while flushing is outside the try.
             using var file = new StreamWriter(path);
-            await file.WriteAsync(text);
+            await file.WriteAsync(text.AsMemory(), cancellationToken);
             return Result.Ok();
         }
         catch (Exception exception)

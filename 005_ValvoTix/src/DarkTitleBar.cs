@@ -1,10 +1,6 @@
 using System;
 using System.Drawing;
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using System.Web.Script.Serialization;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 
 namespace ValvoTix
 {

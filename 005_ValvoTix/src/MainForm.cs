@@ -5,8 +5,6 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
-using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 
 namespace ValvoTix

@@ -2,8 +2,6 @@
  * Holds the viewer version as a compile-time constant, so referencing assemblies embed its value
  * when compiled.
  */
-using System.Windows.Forms;
-
 namespace ValvoTix
 {
     /// <summary>

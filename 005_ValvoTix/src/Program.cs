@@ -2,9 +2,6 @@
  * Declares the kinds an account request failure is sorted into; NoCredentials, being first and
  * zero, is the default value.
  */
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-
 namespace ValvoTix
 {
     /// <summary>How an account-level request failed.</summary>

@@ -566,7 +566,7 @@ namespace ValvoTix
                 try
                 {
                     using (NamedPipeServerStream server = new NamedPipeServerStream(
-                        "ValvoTix_Pipe",
+                        Program.PipeName,
                         PipeDirection.In,
                         1,
                         PipeTransmissionMode.Byte,

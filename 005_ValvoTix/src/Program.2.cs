@@ -65,8 +65,7 @@ namespace ValvoTix
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
 
-                MainForm form = new MainForm(url);
-                Application.Run(form);
+                Application.Run(new MainForm(url));
                 // This keeps the mutex reachable until the message loop ends. Otherwise the GC
                 // could finalize it early, and a later launch would wrongly become a second
                 // primary instance.

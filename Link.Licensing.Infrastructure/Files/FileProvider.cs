@@ -67,7 +67,7 @@ public sealed class FileProvider : IFileProvider
         try
         {
             // Overwrites any existing file; disposal at scope end flushes the text, and an error
-            // raised while flushing is outside the try.
+            // raised while flushing is still caught below.
             using var file = new StreamWriter(path);
             await file.WriteAsync(text.AsMemory(), cancellationToken);
             return Result.Ok();
